@@ -54,7 +54,8 @@ public class DefaultAcsClient
         string code = null, requestId = null, error = data;
         try
         {
-            var root = JsonDocument.Parse(data).RootElement;
+            using var document = JsonDocument.Parse(data);
+            var root = document.RootElement;
             code = root.GetProperty("Code").GetString();
             requestId = root.TryGetProperty("RequestId", out var id) ? id.GetString() : null;
             error = root.TryGetProperty("Message", out var text) ? text.GetString() : data;

@@ -91,8 +91,9 @@ public sealed class WorkerTests : IClassFixture<StandIn>, IDisposable
     public void ServiceStartedAsUserUploadsTheZipAndNotifiesTheRobot()
     {
         var folder = NewBackupFolder();
-        var environment = Options(folder).GetType().GetProperties()
-            .ToDictionary(p => "Oss__" + p.Name, p => Convert.ToString(p.GetValue(Options(folder))));
+        var options = Options(folder);
+        var environment = typeof(OssOptions).GetProperties()
+            .ToDictionary(p => "Oss__" + p.Name, p => Convert.ToString(p.GetValue(options)));
         // 加密的 AccessKey：服务用同一 ENC_AES_KEY/ENC_AES_IV 解密
         environment["Oss__AccessKeyId"] = CryptoHelper.Encrypt(StandIn.KeyId);
         environment["Oss__AccessKeySecret"] = CryptoHelper.Encrypt(StandIn.KeySecret);
