@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -79,8 +78,10 @@ public sealed class WorkerTests : IClassFixture<StandIn>, IDisposable
     /// </summary>
     private static async Task<string> RunOnceAsync(OssOptions options)
     {
-        var worker = new Worker(Microsoft.Extensions.Options.Options.Create(options), NullLogger<Worker>.Instance,
-            new DingTalkNotifier(new HttpClient()), new OssClientFactory(Microsoft.Extensions.Options.Options.Create(options)));
+        // 与宿主一样，Worker 和 OssClientFactory 共用同一份 IOptions<OssOptions>
+        var ossOptions = Microsoft.Extensions.Options.Options.Create(options);
+        var worker = new Worker(ossOptions, NullLogger<Worker>.Instance,
+            new DingTalkNotifier(new HttpClient()), new OssClientFactory(ossOptions));
         await worker.StartAsync(CancellationToken.None);
         var log = WaitForLog(options.logFile, "执行结束");
         await worker.StopAsync(CancellationToken.None);
