@@ -4,12 +4,10 @@ using System.IO.Compression;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
-using Aliyun.OSS;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using OssBrinoTraUploaderService;
-using OssZipUploaderService;
 
 namespace OssZipUploaderService;
 
